@@ -1,3 +1,4 @@
+using BranoLin.Helpers;
 using BranoLin.Models;
 using BranoLin.Services;
 using BranoLin.ViewModels.Base;

@@ -32,6 +32,9 @@ namespace BranoLin.Services
         private bool _tokenValid;
         private readonly DatabaseService _db;
         private readonly AppLogService _log;
+        // The two base addresses can be pointed elsewhere (a stand-in server) by these variables.
+        private readonly string _apiBase = Environment.GetEnvironmentVariable("BRANOLIN_API_URL") ?? "https://open.printcloud.example";
+        private readonly string _fileBase = Environment.GetEnvironmentVariable("BRANOLIN_FILE_URL") ?? "https://file.printcloud.example";
 
         public CloudApiService(DatabaseService db, AppLogService log)
         {
@@ -66,7 +69,7 @@ namespace BranoLin.Services
 
             try
             {
-                var response = await _http.PostAsJsonAsync("https://open.printcloud.example/api/getToken", data);
+                var response = await _http.PostAsJsonAsync($"{_apiBase}/api/getToken", data);
                 var content = await response.Content.ReadAsStringAsync();
                 _log.Info("GetToken response received");
 
@@ -109,7 +112,7 @@ namespace BranoLin.Services
 
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Post, "https://open.printcloud.example/api/device/bindPrint");
+                using var req = new HttpRequestMessage(HttpMethod.Post, $"{_apiBase}/api/device/bindPrint");
                 req.Headers.Add("token", _accessToken);
                 req.Content = JsonContent.Create(data);
 
@@ -152,7 +155,7 @@ namespace BranoLin.Services
 
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Post, "https://open.printcloud.example/api/device/unbindPrint");
+                using var req = new HttpRequestMessage(HttpMethod.Post, $"{_apiBase}/api/device/unbindPrint");
                 req.Headers.Add("token", _accessToken);
                 req.Content = JsonContent.Create(data);
 
@@ -182,7 +185,7 @@ namespace BranoLin.Services
             try
             {
                 // devId goes into the path unescaped, so it must already be URL-safe.
-                using var req = new HttpRequestMessage(HttpMethod.Get, $"https://open.printcloud.example/api/device/getDevice/{devId}");
+                using var req = new HttpRequestMessage(HttpMethod.Get, $"{_apiBase}/api/device/getDevice/{devId}");
                 req.Headers.Add("token", _accessToken);
 
                 var res = await _http.SendAsync(req);
@@ -232,7 +235,7 @@ namespace BranoLin.Services
                 content.Add(fileContent, "file", "1234.dat");
 
                 // devId is inserted unescaped into the query string.
-                string url = $"https://file.printcloud.example/files/ptFile?devid={devId}&type=1&reqId={requestId}";
+                string url = $"{_fileBase}/files/ptFile?devid={devId}&type=1&reqId={requestId}";
                 
                 using var req = new HttpRequestMessage(HttpMethod.Post, url);
                 req.Headers.Add("token", _accessToken);
@@ -265,7 +268,7 @@ namespace BranoLin.Services
 
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Post, "https://open.printcloud.example/api/message/clear");
+                using var req = new HttpRequestMessage(HttpMethod.Post, $"{_apiBase}/api/message/clear");
                 req.Headers.Add("token", _accessToken);
                 req.Content = JsonContent.Create(data);
 

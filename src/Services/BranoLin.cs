@@ -54,8 +54,8 @@ namespace BranoLin.Services {
                 // before it are still saved.
                 if (buf.Count > 0) {
                     string path = BranoLin.Helpers.FileHelper.GetTempFilePath();
-                    // The file name has only one-second resolution, so two jobs that finish within
-                    // the same second get the same path.
+                    // The file name holds a unique part, so two jobs that finish within the same
+                    // second get their own files.
                     await System.IO.File.WriteAllBytesAsync(path, buf.ToArray(), ct);
                     _log.Info($"Print data saved: {path} ({buf.Count} bytes) port={Port}");
                     // The delegate is copied once, so a handler removed from another thread after
@@ -337,7 +337,7 @@ namespace BranoLin.Helpers {
         }
         public static string GetTempFilePath() {
             long seconds = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            return System.IO.Path.Combine(DataDir, $"{seconds}.dat");
+            return System.IO.Path.Combine(DataDir, $"{seconds}-{System.Guid.NewGuid():N}.dat");
         }
         public static void SafeDelete(string path) {
             // Failures such as a locked or missing file are ignored.

@@ -36,6 +36,16 @@ public class CloudApiServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task WrongSignatureGetsNoTokenAndNoCall()
+    {
+        await using var otherSecret = new CloudHost(secret: "another secret");
+        var api = new CloudApiService(_db, _log);
+        Assert.False(await api.GetAccessTokenAsync());
+        Assert.Equal(-100, await api.BindDeviceAsync(Sn, Crc));
+        Assert.Equal("", _db.GetToken());
+    }
+
+    [Fact]
     public async Task BindNeedsTheRightCheckCode()
     {
         Assert.Equal(403, await _api.BindDeviceAsync(Sn, "0000"));

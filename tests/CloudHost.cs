@@ -14,9 +14,9 @@ public sealed class CloudHost : IAsyncDisposable
 
     public string DataDir { get; } = Directory.CreateTempSubdirectory("cloud").FullName;
 
-    public CloudHost(int tokenSeconds = 7200)
+    public CloudHost(int tokenSeconds = 7200, string secret = "YOUR_API_SECRET")
     {
-        _app = CloudStandIn.Create(["--urls", "http://127.0.0.1:0", "--data", DataDir, "--tokenSeconds", $"{tokenSeconds}"]);
+        _app = CloudStandIn.Create(["--urls", "http://127.0.0.1:0", "--data", DataDir, "--tokenSeconds", $"{tokenSeconds}", "--secret", secret]);
         _app.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("BRANOLIN_API_URL", _app.Urls.First());
         Environment.SetEnvironmentVariable("BRANOLIN_FILE_URL", _app.Urls.First());

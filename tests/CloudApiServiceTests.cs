@@ -66,9 +66,10 @@ public class CloudApiServiceTests : IAsyncLifetime
     [Fact]
     public async Task UploadsAreQueuedAndClearEmptiesTheQueue()
     {
-        await _api.BindDeviceAsync(Sn, Crc);
         var file = Path.GetTempFileName();
         File.WriteAllText(file, "^XA^FDhello^FS^XZ");
+        Assert.Equal(404, await _api.UploadPrintDataAsync(file, Sn, 41));
+        await _api.BindDeviceAsync(Sn, Crc);
 
         Assert.Equal(0, await _api.UploadPrintDataAsync(file, Sn, 42));
         Assert.Equal(0, await _api.UploadPrintDataAsync(file, Sn, 42));
@@ -81,7 +82,7 @@ public class CloudApiServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ExpiredTokenFailsOneBindAndIsRenewed()
+    public async Task ExpiredTokenFailsOneCallAndIsRenewed()
     {
         await using var shortLived = new CloudHost(tokenSeconds: 1);
         var api = new CloudApiService(_db, _log);
@@ -92,5 +93,9 @@ public class CloudApiServiceTests : IAsyncLifetime
         Assert.Equal(-401, await api.BindDeviceAsync(Sn, Crc));
         Assert.NotEqual(token, _db.GetToken());
         Assert.Equal(0, await api.BindDeviceAsync(Sn, Crc));
+
+        await Task.Delay(1500);
+        Assert.Equal(401, await api.ClearCloudTasksAsync(Sn));
+        Assert.Equal(0, await api.ClearCloudTasksAsync(Sn));
     }
 }

@@ -48,15 +48,18 @@ namespace BranoLin.Services {
                     while ((read = await stream.ReadAsync(tmp, ct)) > 0) {
                         buf.AddRange(tmp[..read]);
                     }
-                } catch {
+                } catch (System.Exception ex) {
+                    // A read error or cancellation leaves the job incomplete, so it is logged and
+                    // dropped instead of being saved and printed.
+                    _log.Error($"TcpServer receive error on port {Port}: {ex.Message}");
+                    return;
                 }
-                // A read error or cancellation stops reading without being logged. Bytes received
-                // before it are still saved.
                 if (buf.Count > 0) {
                     string path = BranoLin.Helpers.FileHelper.GetTempFilePath();
                     // The file name holds a unique part, so two jobs that finish within the same
                     // second get their own files.
-                    await System.IO.File.WriteAllBytesAsync(path, buf.ToArray(), ct);
+                    // A job read in full is saved even if the service is stopping meanwhile.
+                    await System.IO.File.WriteAllBytesAsync(path, buf.ToArray());
                     _log.Info($"Print data saved: {path} ({buf.Count} bytes) port={Port}");
                     // The delegate is copied once, so a handler removed from another thread after
                     // this point is still called for this job. The handler runs on the receiving
@@ -160,7 +163,8 @@ namespace BranoLin.Services {
         }
         private void ProcessPong(string json) {
             try {
-                System.Text.Json.JsonElement root = System.Text.Json.JsonDocument.Parse(json).RootElement;
+                using System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(json);
+                System.Text.Json.JsonElement root = doc.RootElement;
                 System.Text.Json.JsonElement cmdElement;
                 // Any datagram whose "cmd" is not the string "Pong" is dropped without a log
                 // entry. A non-string "cmd" throws and is logged as a parse error below.

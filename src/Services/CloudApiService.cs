@@ -165,6 +165,7 @@ namespace BranoLin.Services
 
                 var json = JsonDocument.Parse(content).RootElement;
                 var code = json.GetProperty("code").GetInt32();
+                if (code == 401) _tokenValid = false;
 
                 return code == 200 ? 0 : code;
             }
@@ -241,14 +242,17 @@ namespace BranoLin.Services
                 req.Headers.Add("token", _accessToken);
                 req.Content = content;
 
-                // The response status and body are only logged, so any completed request returns 0
-                // even if the server rejected the upload. A missing or unreadable file throws
-                // before sending and yields -1.
+                // A missing or unreadable file throws before sending and yields -1.
                 var res = await _http.SendAsync(req);
                 var responseContent = await res.Content.ReadAsStringAsync();
                 _log.Info($"UploadPrint response: {responseContent}");
 
-                return 0;
+                var json = JsonDocument.Parse(responseContent).RootElement;
+                var code = json.GetProperty("code").GetInt32();
+                // A 401 marks the token invalid, so the next call fetches a new one.
+                if (code == 401) _tokenValid = false;
+
+                return code == 200 ? 0 : code;
             }
             catch (Exception ex)
             {
@@ -276,9 +280,10 @@ namespace BranoLin.Services
                 var content = await res.Content.ReadAsStringAsync();
 
                 var json = JsonDocument.Parse(content).RootElement;
-                // Unlike the bind call, a 401 here is returned as is and does not refresh the
-                // token.
+                // Unlike the bind call, a 401 here is returned as is; it marks the token invalid,
+                // so the next call fetches a new one.
                 var code = json.GetProperty("code").GetInt32();
+                if (code == 401) _tokenValid = false;
 
                 return code == 200 ? 0 : code;
             }

@@ -236,16 +236,12 @@ namespace BranoLin.Models {
             get;
             set;
         }
-        public ApiResponse() {
-        }
     }
     public class TokenData {
         [System.Text.Json.Serialization.JsonPropertyName("token")]
         public string Token {
             get;
             set;
-        }
-        public TokenData() {
         }
     }
     public class DeviceData {
@@ -263,8 +259,6 @@ namespace BranoLin.Models {
         public int Status {
             get;
             set;
-        }
-        public DeviceData() {
         }
     }
     public class DeviceInfo {
@@ -296,8 +290,6 @@ namespace BranoLin.Models {
             get;
             set;
         } = -1;
-        public DeviceInfo() {
-        }
     }
     public class LocalDeviceInfo {
         public string Sn {
@@ -308,8 +300,6 @@ namespace BranoLin.Models {
             get;
             set;
         } = string.Empty;
-        public LocalDeviceInfo() {
-        }
     }
     public class SystemConfig {
         public bool MultiPrint {
@@ -319,8 +309,6 @@ namespace BranoLin.Models {
         public bool ShowMessage {
             get;
             set;
-        }
-        public SystemConfig() {
         }
     }
 }
@@ -367,8 +355,6 @@ namespace BranoLin.Converters {
             // Hidden and Collapsed both map back to false.
             return value is System.Windows.Visibility visibility && visibility == System.Windows.Visibility.Visible;
         }
-        public BoolToVisibilityConverter() {
-        }
     }
     [System.Windows.Data.ValueConversion(typeof(int), typeof(System.Windows.Media.Brush))]
     public class DeviceStatusToColorConverter : System.Windows.Data.IValueConverter {
@@ -405,8 +391,6 @@ namespace BranoLin.Converters {
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture) {
             return System.Windows.DependencyProperty.UnsetValue;
         }
-        public DeviceStatusToColorConverter() {
-        }
     }
     [System.Windows.Data.ValueConversion(typeof(string), typeof(System.Windows.Media.Brush))]
     public class NetworkStateToColorConverter : System.Windows.Data.IValueConverter {
@@ -438,8 +422,6 @@ namespace BranoLin.Converters {
         }
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture) {
             return System.Windows.DependencyProperty.UnsetValue;
-        }
-        public NetworkStateToColorConverter() {
         }
     }
 }

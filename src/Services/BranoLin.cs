@@ -61,14 +61,10 @@ namespace BranoLin.Services {
                     // A job read in full is saved even if the service is stopping meanwhile.
                     await System.IO.File.WriteAllBytesAsync(path, buf.ToArray());
                     _log.Info($"Print data saved: {path} ({buf.Count} bytes) port={Port}");
-                    // The delegate is copied once, so a handler removed from another thread after
-                    // this point is still called for this job. The handler runs on the receiving
-                    // task, not on the UI thread.
-                    System.Action<string, int> handler = PrintDataReceived;
-                    if (handler == null) {
-                        return;
-                    }
-                    handler.Invoke(path, Port);
+                    // The event is read once, so a handler removed from another thread after this
+                    // point is still called for this job. The handler runs on the receiving task,
+                    // not on the UI thread.
+                    PrintDataReceived?.Invoke(path, Port);
                 }
             }
         }
@@ -165,29 +161,13 @@ namespace BranoLin.Services {
             try {
                 using System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(json);
                 System.Text.Json.JsonElement root = doc.RootElement;
-                System.Text.Json.JsonElement cmdElement;
                 // Any datagram whose "cmd" is not the string "Pong" is dropped without a log
                 // entry. A non-string "cmd" throws and is logged as a parse error below.
-                if (!root.TryGetProperty("cmd", out cmdElement) || cmdElement.GetString() != "Pong") {
+                if (!root.TryGetProperty("cmd", out System.Text.Json.JsonElement cmdElement) || cmdElement.GetString() != "Pong") {
                     return;
                 }
-                System.Text.Json.JsonElement snElement;
-                string snValue;
-                if (!root.TryGetProperty("sn", out snElement)) {
-                    snValue = "";
-                } else {
-                    snValue = snElement.GetString() ?? "";
-                }
-                string sn = snValue;
-                string ip;
-                System.Text.Json.JsonElement ipElement;
-                string ipValue;
-                if (!root.TryGetProperty("ip", out ipElement)) {
-                    ipValue = "";
-                } else {
-                    ipValue = ipElement.GetString() ?? "";
-                }
-                ip = ipValue;
+                string sn = root.TryGetProperty("sn", out System.Text.Json.JsonElement snElement) ? snElement.GetString() ?? "" : "";
+                string ip = root.TryGetProperty("ip", out System.Text.Json.JsonElement ipElement) ? ipElement.GetString() ?? "" : "";
                 lock (LocalDevices) {
                     // Devices are matched by Sn only. A Pong without "sn" counts as an empty Sn,
                     // so all such replies share one entry, and its IP is overwritten by the latest

@@ -62,8 +62,7 @@ public class DatabaseService : IDisposable
     {
         using var conn = OpenConnection();
         // Returns null when the table has no row.
-        var result = conn.QueryFirstOrDefault<string>("SELECT token FROM token LIMIT 1");
-        return result;
+        return conn.QueryFirstOrDefault<string>("SELECT token FROM token LIMIT 1");
     }
 
     public void SetToken(string token)

@@ -340,31 +340,22 @@ namespace BranoLin.Converters {
     public class DeviceStatusToColorConverter : System.Windows.Data.IValueConverter {
         public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture) {
             // Only a boxed int is mapped. Null or any other type gives gray.
-            if (value is int) {
-                int status = (int)value;
-                System.Windows.Media.Brush brush;
+            if (value is int status) {
                 switch (status) {
                 case 0:
                     // FindResource throws if the key is not in the application resources.
-                    brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusNormalBrush");
-                    break;
+                    return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusNormalBrush");
                 // Statuses 101 and 102 share the warning brush, and 109 gets the error brush.
                 // Every other int, including negative values such as the DeviceInfo default of -1,
                 // shows as offline.
                 case 101:
-                    brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusWarningBrush");
-                    break;
                 case 102:
-                    brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusWarningBrush");
-                    break;
+                    return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusWarningBrush");
                 case 109:
-                    brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusErrorBrush");
-                    break;
+                    return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusErrorBrush");
                 default:
-                    brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusOfflineBrush");
-                    break;
+                    return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusOfflineBrush");
                 }
-                return brush;
             }
             return System.Windows.Media.Brushes.Gray;
         }
@@ -375,30 +366,20 @@ namespace BranoLin.Converters {
     [System.Windows.Data.ValueConversion(typeof(string), typeof(System.Windows.Media.Brush))]
     public class NetworkStateToColorConverter : System.Windows.Data.IValueConverter {
         public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture) {
-            System.Windows.Media.Brush brush;
             // Matching is exact and case-sensitive. Null, non-strings and unknown states give
             // gray.
             switch (value as string) {
             case "局域网":
-                brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusLanBrush");
-                break;
+                return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusLanBrush");
             case "在线":
-                brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusOnlineBrush");
-                break;
             case "online":
-                brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusOnlineBrush");
-                break;
+                return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusOnlineBrush");
             case "offline":
-                brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusOfflineBrush");
-                break;
             case "离线":
-                brush = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusOfflineBrush");
-                break;
+                return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("StatusOfflineBrush");
             default:
-                brush = System.Windows.Media.Brushes.Gray;
-                break;
+                return System.Windows.Media.Brushes.Gray;
             }
-            return brush;
         }
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture) {
             return System.Windows.DependencyProperty.UnsetValue;
